@@ -241,10 +241,11 @@ namespace Ixledor.NAT
 
                                 String InstNameToService = FirstPart(winpkName);
 
-                                // WAN-medium adapters can carry several RAS links, so they are
-                                // read through GetRasLinks and produce one entry per link; every
-                                // other medium produces exactly one entry.
-                                if (AdList.m_nAdapterMediumList[i] != (uint)NdisapiSpace.NdisMedium.NdisMediumWan)
+                                // WAN-medium and PPPoE adapters can carry several RAS links, so
+                                // they are read through GetRasLinks and produce one entry per link;
+                                // every other medium produces exactly one entry.
+                                if (AdList.m_nAdapterMediumList[i] != (uint)NdisapiSpace.NdisMedium.NdisMediumWan
+                                    && AdList.m_nAdapterMediumList[i] != (uint)NdisapiSpace.NdisMedium.NdisMediumWanPPPoE)
                                 {
                                     try
                                     {
