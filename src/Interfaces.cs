@@ -334,10 +334,11 @@ namespace Ixledor.NAT
                                 }
                                 else
                                 {
+                                    IntPtr RasLinkBuffer = IntPtr.Zero;
                                     try
                                     {
                                         //all WAN adapters
-                                        IntPtr RasLinkBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NdisapiSpace.RAS_LINKS)));
+                                        RasLinkBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NdisapiSpace.RAS_LINKS)));
                                         // allocate required memory buffer
 
                                         if (Ndisapi.GetRasLinks(handle, AdList.m_nAdapterHandle[i], RasLinkBuffer))
@@ -450,16 +451,15 @@ namespace Ixledor.NAT
                                         {
                                             log.Error("could not read ras links information");
                                         }
-
-                                        // The buffer is freed only on this path; an exception
-                                        // thrown between the allocation and this line skips the
-                                        // free.
-                                        Marshal.FreeHGlobal(RasLinkBuffer);
-                                        // free allocated memory
                                     }
                                     catch (Exception ex)
                                     {
                                         log.Error("error reading wan adapter information", ex);
+                                    }
+                                    finally
+                                    {
+                                        Marshal.FreeHGlobal(RasLinkBuffer);
+                                        // free allocated memory
                                     }
                                 }
                             }
