@@ -258,7 +258,7 @@ namespace Ixledor.NAT
                                         // bytes 12 to 17.
                                         inf.Mac = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", AdList.m_czCurrentAddress[i * 6], AdList.m_czCurrentAddress[i * 6 + 1], AdList.m_czCurrentAddress[i * 6 + 2], AdList.m_czCurrentAddress[i * 6 + 3], AdList.m_czCurrentAddress[i * 6 + 4], AdList.m_czCurrentAddress[i * 6 + 5]);
                                         inf.Type = InterfaceType.ETHERNET; 
-                                        string[] ipList = Ixledor.Library.Network.Adapter.Information.GetIpForGuid(inf.Guid);
+                                        string[] ipList = Information.GetIpForGuid(inf.Guid);
                                         // An adapter without an address gets a null Ip rather than
                                         // the empty default; when it has several, only the first
                                         // one is kept.
@@ -343,8 +343,7 @@ namespace Ixledor.NAT
 
                                         if (Ndisapi.GetRasLinks(handle, AdList.m_nAdapterHandle[i], RasLinkBuffer))
                                         {
-                                            NdisapiSpace.RAS_LINKS RasLinks = new NdisapiSpace.RAS_LINKS();
-                                            RasLinks = (NdisapiSpace.RAS_LINKS)Marshal.PtrToStructure(RasLinkBuffer, typeof(NdisapiSpace.RAS_LINKS));
+                                            NdisapiSpace.RAS_LINKS RasLinks = (NdisapiSpace.RAS_LINKS)Marshal.PtrToStructure(RasLinkBuffer, typeof(NdisapiSpace.RAS_LINKS));
 
                                             if (RasLinks.nNumberOfLinks >= 256)
                                                 log.Fatal("More ras links returned than possible!!!!");
