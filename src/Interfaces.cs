@@ -338,8 +338,8 @@ namespace Ixledor.NAT
                                     try
                                     {
                                         //all WAN adapters
-                                        RasLinkBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NdisapiSpace.RAS_LINKS)));
                                         // allocate required memory buffer
+                                        RasLinkBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NdisapiSpace.RAS_LINKS)));
 
                                         if (Ndisapi.GetRasLinks(handle, AdList.m_nAdapterHandle[i], RasLinkBuffer))
                                         {
@@ -389,7 +389,7 @@ namespace Ixledor.NAT
                                                 // miniport and not to the individual link.
                                                 foreach (NetworkInterface network in nics)
                                                 {
-                                                    // stage 1 - check if the ip is one that is bound to this interface.
+                                                    // check if the ip is one that is bound to this interface.
                                                     Boolean foundMatch = false;
                                                     // The IP is compared as text against each unicast
                                                     // address, so only an exact string match selects the
@@ -457,8 +457,8 @@ namespace Ixledor.NAT
                                     }
                                     finally
                                     {
-                                        Marshal.FreeHGlobal(RasLinkBuffer);
                                         // free allocated memory
+                                        Marshal.FreeHGlobal(RasLinkBuffer);
                                     }
                                 }
                             }
